@@ -1,5 +1,8 @@
+using System.Collections.Generic;
 using System.Data.SqlClient;
+using System.IO;
 using IDGenerator;
+using Microsoft.Win32;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -11,10 +14,74 @@ public class IDGeneratorTests
     {
         UniqueIDGenerator generator = new UniqueIDGenerator();
         Assert.True(generator.SetDataBaseConnection("sqlnet;Data Source=host1;Initial Catalog=Stock;User ID=u;Password=p"));
-        Assert.True(generator.SetDataBaseConnection("Provider=SQLOLEDB.1;Persist Security Info=False;User ID=sa;Initial Catalog=Ledger;Data Source=host2;"));
-        SqlConnection connection = UniqueIDGenerator.ConnectionsPool["Data Source=host2;Initial Catalog=Ledger;Persist Security Info=True;User ID=sa;Password=<sa-password>;"];
+        Assert.True(generator.SetDataBaseConnection("Provider=SQLOLEDB.1;Persist Security Info=False;User ID=sa;Initial Catalog=Ledger;Data Source=127.0.0.1," + StandIn.Port + ";"));
+        SqlConnection connection = UniqueIDGenerator.ConnectionsPool["Data Source=127.0.0.1," + StandIn.Port + ";Initial Catalog=Ledger;Persist Security Info=True;User ID=sa;Password=<sa-password>;"];
+        generator.Execute("CREATE TABLE Entries (IntOID int)");
         Assert.Equal("Ledger", connection.Database);
+        Assert.True(File.Exists(Path.Combine(StandIn.Folder, "Ledger.db")));
         Assert.False(generator.SetDataBaseConnection("Server=host3;Database=Other"));
+    }
+
+    [Fact]
+    public void NextIDCreatesUsedIDsAndRisesByOne()
+    {
+        UniqueIDGenerator generator = new UniqueIDGenerator();
+        generator.SetDataBaseConnection(StandIn.ConnectionString("Ids"));
+        Assert.Equal(new[] { 1, 2, 3 }, new[] { generator.NextID, generator.NextID, generator.NextID });
+    }
+
+    [Fact]
+    public void ExecuteRunsStatementsAndLogsWhatFails()
+    {
+        UniqueIDGenerator generator = new UniqueIDGenerator();
+        generator.SetDataBaseConnection(StandIn.ConnectionString("Execute"));
+        generator.Execute("CREATE TABLE Notes (IntOID int, Text nvarchar(50))");
+        generator.Execute("INSERT INTO Notes (IntOID, Text) VALUES (1, 'a')");
+        generator.Execute("INSERT INTO Notes (IntOID, Text) VALUES (2, 'b')");
+        IRecordset rows = generator.ExecuteReader("SELECT count(*) AS n FROM Notes");
+        rows.MoveNext();
+        Assert.Equal(2, rows.GetValue("n"));
+
+        string typeLib = "TypeLib\\{36EB57D7-C994-11D3-97D9-0000E847A92C}";
+        Registry.ClassesRoot.CreateSubKey(typeLib + "\\1.0\\0\\win32").SetValue(null, Path.Combine(StandIn.Folder, "presistentcom.dll"));
+        try
+        {
+            Assert.Throws<SqlException>(() => generator.Execute("INSERT INTO Missing VALUES (1)"));
+        }
+        finally
+        {
+            Registry.ClassesRoot.DeleteSubKeyTree(typeLib);
+        }
+        Assert.StartsWith("INSERT INTO Missing VALUES (1)   ", File.ReadAllText(Path.Combine(StandIn.Folder, "SQLCommands.txt")));
+    }
+
+    [Fact]
+    public void ExecuteReaderGivesRowsWithNameTrimmed()
+    {
+        UniqueIDGenerator generator = new UniqueIDGenerator();
+        generator.SetDataBaseConnection(StandIn.ConnectionString("Reader"));
+        generator.Execute("CREATE TABLE Products (IntOID int, name nvarchar(20), Code nvarchar(20))");
+        generator.Execute("INSERT INTO Products VALUES (1, 'Pen   ', 'A1  ')");
+        generator.Execute("INSERT INTO Products VALUES (2, 'Ink', 'B2')");
+        IRecordset rows = generator.ExecuteReader("SELECT * FROM Products ORDER BY IntOID");
+        List<string> read = new List<string>();
+        while (rows.MoveNext())
+        {
+            read.Add(rows.GetValue("IntOID") + ":" + rows.GetValue("name") + ":" + rows.GetValue("Code"));
+        }
+        rows.Close();
+        Assert.Equal(new[] { "1:Pen:A1  ", "2:Ink:B2" }, read);
+    }
+
+    [Fact]
+    public void StringColumnLengthComesFromTheSchema()
+    {
+        UniqueIDGenerator generator = new UniqueIDGenerator();
+        generator.SetDataBaseConnection(StandIn.ConnectionString("Lengths"));
+        generator.Execute("CREATE TABLE [dbo].[Customers] ([IntOID] [int] NULL, [Name] [nchar](40) NULL)");
+        Assert.Equal(40, generator.GetStringColumnLength("CUSTOMERS", "name"));
+        Assert.Equal(0, generator.GetStringColumnLength("Customers", "IntOID"));
+        Assert.Equal(0, generator.GetStringColumnLength("Customers", "Missing"));
     }
 
     [Fact]
@@ -27,5 +94,34 @@ public class IDGeneratorTests
         Assert.Equal("pw2", generator.GetDataBase("office"));
         Assert.Equal("sa", generator.GetUserID("Nowhere"));
         Assert.Equal("<sa-password>", generator.GetDataBase("Nowhere"));
+    }
+
+    [Fact]
+    public void UpDateCreatesTheTableWithSystemTablesThenAddsMissingColumns()
+    {
+        UniqueIDGenerator generator = new UniqueIDGenerator();
+        generator.SetDataBaseConnection(StandIn.ConnectionString("Schema"));
+        Table table = new Table { TableName = "Goods", ConnectionData = new ConnectionData { ConnectionString = StandIn.ConnectionString("Schema") } };
+        table.AddColumn("IntOID", "int", 0, true);
+        table.AddColumn("Name", "nchar", 30, false);
+        table.UpDate("GoodsSource", "Goods", "GoodsFactory");
+
+        IRecordset tables = generator.ExecuteReader("SELECT TABLE_NAME FROM INFORMATION_SCHEMA.TABLES ORDER BY TABLE_NAME");
+        List<object> names = new List<object>();
+        while (tables.MoveNext())
+        {
+            names.Add(tables.GetValue("TABLE_NAME"));
+        }
+        Assert.Equal(new object[] { "Goods", "orgsource", "Relationship", "RelationshipDef", "RemovedIDs", "UsedIDs" }, names);
+        Assert.Equal(30, generator.GetStringColumnLength("Goods", "Name"));
+
+        table.AddColumn("Price", "float", 0, false);
+        table.AddColumn("Note", "text", 0, false);
+        table.UpDate("GoodsSource", "Goods", "GoodsFactory");
+        generator.Execute("INSERT INTO Goods (IntOID, Name, Price, Note) VALUES (1, 'Tea', 2.5, 'x')");
+        IRecordset sources = generator.ExecuteReader("SELECT sourceid, sourcename, factoryclass FROM OrgSource");
+        Assert.True(sources.MoveNext());
+        Assert.Equal("GoodsSource|Goods|GoodsFactory", sources.GetValue("sourceid") + "|" + sources.GetValue("sourcename") + "|" + sources.GetValue("factoryclass"));
+        Assert.False(sources.MoveNext());
     }
 }
