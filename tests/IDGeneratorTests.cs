@@ -3,6 +3,7 @@ using System.Data.SqlClient;
 using System.IO;
 using IDGenerator;
 using Microsoft.Win32;
+using PRESISTENTCOMLib;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -123,5 +124,39 @@ public class IDGeneratorTests
         Assert.True(sources.MoveNext());
         Assert.Equal("GoodsSource|Goods|GoodsFactory", sources.GetValue("sourceid") + "|" + sources.GetValue("sourcename") + "|" + sources.GetValue("factoryclass"));
         Assert.False(sources.MoveNext());
+    }
+
+    [Fact]
+    public void CommitSavesTheEnlistedPropertySets()
+    {
+        string connectionString = StandIn.ConnectionString("Deferred");
+        UniqueIDGenerator generator = new UniqueIDGenerator();
+        generator.SetDataBaseConnection(connectionString);
+        generator.Execute("CREATE TABLE Stock (IntOID int, Name nvarchar(20), Amount float)");
+        generator.Execute("INSERT INTO Stock VALUES (1, 'a', 1), (2, 'b', 1), (3, 'c', 1)");
+        Assert.Null(generator.GetPropertiesSet(connectionString, "Stock", 1));
+
+        TransactionManager manager = new TransactionManager();
+        manager.StartTransaction();
+        // enlisted as GetPropertiesSet enlists them: it creates the host's set through COM, which Mono lacks
+        ADOPersistPropSetClass first = new ADOPersistPropSetClass();
+        first.SetValue("Name", "it's");
+        first.SetValue("Amount", 2.5);
+        ADOPersistPropSetClass third = new ADOPersistPropSetClass();
+        third.SetValue("Amount", 7);
+        TransactionManager.EnlistedObjects[connectionString] = new Dictionary<string, Dictionary<int, IPersistPropSet>>
+        {
+            { "Stock", new Dictionary<int, IPersistPropSet> { { 1, first }, { 3, third } } }
+        };
+        manager.Commit();
+
+        Assert.Empty(TransactionManager.EnlistedObjects);
+        IRecordset rows = generator.ExecuteReader("SELECT * FROM Stock ORDER BY IntOID");
+        List<string> read = new List<string>();
+        while (rows.MoveNext())
+        {
+            read.Add(rows.GetValue("Name") + ":" + rows.GetValue("Amount"));
+        }
+        Assert.Equal(new[] { "it's:2.5", "b:1", "c:7" }, read);
     }
 }
