@@ -252,7 +252,17 @@ CREATE TEMP VIEW sp_tables AS SELECT TABLE_NAME, 'TABLE' AS TABLE_TYPE FROM INFO
             while (reader.Read())
             {
                 object[] row = new object[count];
-                reader.GetValues(row);
+                for (int c = 0; c < count; c++)
+                {
+                    try
+                    {
+                        row[c] = reader.GetValue(c);
+                    }
+                    catch (FormatException)   // a date that Mono.Data.Sqlite does not parse: as it is stored
+                    {
+                        row[c] = reader.GetString(c);
+                    }
+                }
                 rows.Add(row);
             }
             int[] kinds = new int[count];
