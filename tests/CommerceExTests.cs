@@ -20,6 +20,7 @@ public class OrderServer
         Generator.Execute("INSERT INTO MaterialOrder VALUES (1, 0, '20261201 10:00:00.000'), (2, 1, '20261202 10:00:00.000'), (3, 0, '19001230 00:00:00.000')");
         Generator.Execute("INSERT INTO MaterialOrderItem (IntOID, FirstIntID, SecondIntID, Amount, Canceled) VALUES "
             + "(10, 7, 1, 2, 0), (11, 7, 1, 3, 0), (12, 7, 1, 0.5, 0), (13, 7, 2, 5, 0), (14, 7, 3, 7, 0), (15, 7, 1, 11, 1), (16, 8, 1, 13, 0)");
+        Generator.Execute("UPDATE MaterialOrderItem SET DataSrteam = '<Main DiscPerc2=\"5\" />' WHERE IntOID = 16");
     }
 
     public object DataSrteamType()
@@ -44,6 +45,9 @@ public class CommerceExTests : IClassFixture<OrderServer>
     {
         new OrderItemExtension().SetOrderItem(new MaterialOrderItem());
         Assert.Equal("text", Database.DataSrteamType());
+        IRecordset kept = Database.Generator.ExecuteReader("SELECT DataSrteam FROM MaterialOrderItem WHERE IntOID = 16");
+        kept.MoveNext();
+        Assert.Equal("<Main DiscPerc2=\"5\" />", kept.GetValue("DataSrteam"));
 
         Database.Generator.Execute("ALTER TABLE MaterialOrderItem DROP COLUMN DataSrteam");
         Database.Generator.Execute("ALTER TABLE MaterialOrderItem ADD DataSrteam nvarchar(1000)");

@@ -20,6 +20,9 @@ public class IDGeneratorTests
         generator.Execute("CREATE TABLE Entries (IntOID int)");
         Assert.Equal("Ledger", connection.Database);
         Assert.True(File.Exists(Path.Combine(StandIn.Folder, "Ledger.db")));
+        Assert.True(generator.SetDataBaseConnection("Provider=SQLOLEDB.1;Data Source=127.0.0.1," + StandIn.Port + ";Initial Catalog=Ledger"));
+        Assert.True(generator.SetDataBaseConnection("Provider=SQLOLEDB.1;Initial Catalog=Ledger;Data Source=127.0.0.1," + StandIn.Port));
+        Assert.Single(UniqueIDGenerator.ConnectionsPool.Values, pooled => pooled == connection);
         Assert.False(generator.SetDataBaseConnection("Server=host3;Database=Other"));
     }
 
@@ -118,6 +121,12 @@ public class IDGeneratorTests
 
         table.AddColumn("Price", "float", 0, false);
         table.AddColumn("Note", "text", 0, false);
+        table.AddColumn("Origin", "nvarchar", 20, false);
+        table.UpDate("GoodsSource", "Goods", "GoodsFactory");
+        Assert.Equal(20, generator.GetStringColumnLength("Goods", "Origin"));
+        // nothing missing: each call gives its connection back (a pool of one would time out otherwise)
+        table.ConnectionData = new ConnectionData { ConnectionString = StandIn.ConnectionString("Schema") + ";Max Pool Size=1;Connect Timeout=2" };
+        table.UpDate("GoodsSource", "Goods", "GoodsFactory");
         table.UpDate("GoodsSource", "Goods", "GoodsFactory");
         generator.Execute("INSERT INTO Goods (IntOID, Name, Price, Note) VALUES (1, 'Tea', 2.5, 'x')");
         IRecordset sources = generator.ExecuteReader("SELECT sourceid, sourcename, factoryclass FROM OrgSource");
@@ -158,5 +167,14 @@ public class IDGeneratorTests
             read.Add(rows.GetValue("Name") + ":" + rows.GetValue("Amount"));
         }
         Assert.Equal(new[] { "it's:2.5", "b:1", "c:7" }, read);
+
+        manager.StartTransaction();
+        ADOPersistPropSetClass failing = new ADOPersistPropSetClass();
+        failing.SetValue("Missing", 1);
+        TransactionManager.EnlistedObjects[connectionString] = new Dictionary<string, Dictionary<int, IPersistPropSet>>
+        {
+            { "Stock", new Dictionary<int, IPersistPropSet> { { 2, failing } } }
+        };
+        Assert.Throws<SqlException>(() => manager.Commit());
     }
 }

@@ -241,6 +241,9 @@ CREATE TEMP VIEW sp_tables AS SELECT TABLE_NAME, 'TABLE' AS TABLE_TYPE FROM INFO
             {
                 sql = string.Join(";", Regex.Split(alter.Groups[2].Value, @",(?![^(]*\))").Select(column => alter.Groups[1].Value + column));
             }
+            // a column's new type: renamed, added anew, copied and dropped, as SQLite cannot change a type; (MAX) is length -1
+            sql = Regex.Replace(sql, @"\(\s*MAX\s*\)", "(-1)", i);
+            sql = Regex.Replace(sql, @"^\s*ALTER\s+TABLE\s+(\S+)\s+ALTER\s+COLUMN\s+\[?(\w+)\]?\s+(.*)$", "ALTER TABLE $1 RENAME COLUMN [$2] TO [${2}_old]; ALTER TABLE $1 ADD [$2] $3; UPDATE $1 SET [$2] = [${2}_old]; ALTER TABLE $1 DROP COLUMN [${2}_old]", i | RegexOptions.Singleline);
             return sql;
         }
 

@@ -44,7 +44,7 @@ namespace IDGenerator
                         }
                         catch (Exception e)
                         {
-
+                            throw;
                         }
 
 

@@ -137,7 +137,7 @@ namespace IDGenerator
             }
             catch (Exception e)
             {
-
+                throw;
             }
             if (TablesColumns.ContainsKey(Connection.ConnectionString) && TablesColumns[Connection.ConnectionString].ContainsKey(tableName) && TablesColumns[Connection.ConnectionString][tableName].ContainsKey(columnName))
             {
@@ -253,10 +253,10 @@ namespace IDGenerator
             if (ConnectionString.IndexOf("Provider=SQLOLEDB.1") != -1)
             {
                 int dbnameIndex = ConnectionString.IndexOf("Initial Catalog=") + "Initial Catalog=".Length;
-                int dbnameLength = ConnectionString.IndexOf(';', dbnameIndex);
+                int dbnameLength = (ConnectionString + ';').IndexOf(';', dbnameIndex);
                 string dbname = ConnectionString.Substring(dbnameIndex, dbnameLength - dbnameIndex);
                 int serverIndex = ConnectionString.IndexOf("Data Source=") + "Data Source=".Length;
-                int serverLength = ConnectionString.IndexOf(';', serverIndex);
+                int serverLength = (ConnectionString + ';').IndexOf(';', serverIndex);
                 string serverName = ConnectionString.Substring(serverIndex, serverLength - serverIndex);
 
                 RegistryKey dbkey = Registry.CurrentUser.OpenSubKey("Software\\ZaldavexSoftware\\Commerce\\database");

@@ -139,6 +139,7 @@ namespace IDGenerator
             }
             if (cols.Count == 0)
             {
+                connection.Close();
                 return;
             }
 
@@ -156,6 +157,10 @@ namespace IDGenerator
                         command += ",";
                     }
                     command = command + pair.Value.ColumnName + " " + pair.Value.ColumnType;
+                    if (pair.Value.Size > 0)
+                    {
+                        command = command + "(" + pair.Value.Size.ToString() + ")";
+                    }
                 }
                 SqlCommand newCommand = connection.CreateCommand();
                 newCommand.CommandText = command;

@@ -257,11 +257,11 @@ namespace CommerceEx
                 {
 
                     cmd = orderServerConnection.CreateCommand();
-                    cmd.CommandText = string.Format("ALTER TABLE [dbo].[{0}] DROP COLUMN [DataSrteam]", tableName);
+                    cmd.CommandText = string.Format("ALTER TABLE [dbo].[{0}] ALTER COLUMN [DataSrteam] VARCHAR(MAX)", tableName);
                     cmd.ExecuteNonQuery();
 
                     cmd = orderServerConnection.CreateCommand();
-                    cmd.CommandText = string.Format("ALTER TABLE [dbo].[{0}] ADD [DataSrteam] TEXT", tableName);
+                    cmd.CommandText = string.Format("ALTER TABLE [dbo].[{0}] ALTER COLUMN [DataSrteam] TEXT", tableName);
                     cmd.ExecuteNonQuery();
                 }
             }
