@@ -107,9 +107,9 @@ namespace IDGenerator
                 SqlCommand sqlCommand = connection.CreateCommand();
                 sqlCommand.CommandText = command;
                 sqlCommand.ExecuteNonQuery();
-                string inserCommand = "SELECT count(*) as rowscount FROM OrgSource WHERE SourceName = @sourceName";
+                string commandText = "SELECT count(*) as rowscount FROM OrgSource WHERE SourceName = @sourceName";
                 sqlCommand = connection.CreateCommand();
-                sqlCommand.CommandText = inserCommand;
+                sqlCommand.CommandText = commandText;
                 sqlCommand.Parameters.AddWithValue("@sourceName", this._TableName ?? string.Empty);
                 SqlDataReader reader = sqlCommand.ExecuteReader();
                 reader.Read();
@@ -117,9 +117,9 @@ namespace IDGenerator
                 reader.Close();
                 if (rowscounts == 0)
                 {
-                    inserCommand = "INSERT INTO orgsource (sourceid, sourcename, factoryclass) VALUES     (@sourceid, @sourcename, @factoryclass)";
+                    commandText = "INSERT INTO orgsource (sourceid, sourcename, factoryclass) VALUES     (@sourceid, @sourcename, @factoryclass)";
                     sqlCommand = connection.CreateCommand();
-                    sqlCommand.CommandText = inserCommand;
+                    sqlCommand.CommandText = commandText;
                     sqlCommand.Parameters.AddWithValue("@sourceid", sourceid ?? string.Empty);
                     sqlCommand.Parameters.AddWithValue("@sourcename", sourcename ?? string.Empty);
                     sqlCommand.Parameters.AddWithValue("@factoryclass", factoryclass ?? string.Empty);
@@ -130,7 +130,7 @@ namespace IDGenerator
                 return;
             }
 
-            List<ColumnData> existingColumns = RetreiveTableColumns(TableName, connection);
+            List<ColumnData> existingColumns = RetrieveTableColumns(TableName, connection);
 
             Dictionary<string, DataColumn> cols = new Dictionary<string, DataColumn>(Columns);
             foreach (ColumnData existingCol in existingColumns)
@@ -248,7 +248,7 @@ namespace IDGenerator
 
         }
 
-        static private List<ColumnData> RetreiveTableColumns(string tableName, DbConnection connection)
+        static private List<ColumnData> RetrieveTableColumns(string tableName, DbConnection connection)
         {
             List<ColumnData> Columns = new List<ColumnData>();
             try

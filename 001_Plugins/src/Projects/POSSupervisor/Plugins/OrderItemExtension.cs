@@ -49,7 +49,7 @@ namespace CommerceEx
             }
         }
 
-        static bool alreadChecked = false;
+        static bool alreadyChecked = false;
 
         public double DiscAmount
         {
@@ -208,7 +208,7 @@ namespace CommerceEx
 
         private static void ExtendDataSrteam()
         {
-            if (alreadChecked)
+            if (alreadyChecked)
                 return;
 
             SqlConnection orderServerConnection = IDGenerator.UniqueIDGenerator.ConnectionsPool.Values
@@ -217,13 +217,13 @@ namespace CommerceEx
 
             if(orderServerConnection!=null)
             {
-                UpdateTabe(orderServerConnection, "MaterialOrderItem");
-                UpdateTabe(orderServerConnection, "RMaterialOrderItem");
-                alreadChecked = true;
+                UpdateTable(orderServerConnection, "MaterialOrderItem");
+                UpdateTable(orderServerConnection, "RMaterialOrderItem");
+                alreadyChecked = true;
             }
         }
 
-        private static void UpdateTabe(SqlConnection orderServerConnection, string tableName)
+        private static void UpdateTable(SqlConnection orderServerConnection, string tableName)
         {
             SqlCommand cmd = orderServerConnection.CreateCommand();
 
