@@ -113,7 +113,6 @@ namespace IDGenerator
                     {
                         string tableColumnName = reader.GetValue(0) as string;
                         tableColumnName = tableColumnName.ToLower ();
-                        var tt = reader.GetValue(1);
                         if (!TablesColumns.ContainsKey(Connection.ConnectionString))
                         {
                             TablesColumns[Connection.ConnectionString] = new Dictionary<string, Dictionary<string, int>>();
@@ -253,11 +252,11 @@ namespace IDGenerator
             if (ConnectionString.IndexOf("Provider=SQLOLEDB.1") != -1)
             {
                 int dbnameIndex = ConnectionString.IndexOf("Initial Catalog=") + "Initial Catalog=".Length;
-                int dbnameLength = (ConnectionString + ';').IndexOf(';', dbnameIndex);
-                string dbname = ConnectionString.Substring(dbnameIndex, dbnameLength - dbnameIndex);
+                int dbnameEnd = (ConnectionString + ';').IndexOf(';', dbnameIndex);
+                string dbname = ConnectionString.Substring(dbnameIndex, dbnameEnd - dbnameIndex);
                 int serverIndex = ConnectionString.IndexOf("Data Source=") + "Data Source=".Length;
-                int serverLength = (ConnectionString + ';').IndexOf(';', serverIndex);
-                string serverName = ConnectionString.Substring(serverIndex, serverLength - serverIndex);
+                int serverEnd = (ConnectionString + ';').IndexOf(';', serverIndex);
+                string serverName = ConnectionString.Substring(serverIndex, serverEnd - serverIndex);
 
                 RegistryKey dbkey = Registry.CurrentUser.OpenSubKey("Software\\ZaldavexSoftware\\Commerce\\database");
                 sqlConnectionstring = string.Format("Data Source={0};Initial Catalog={1};Persist Security Info=True;User ID=sa;Password={2};",

@@ -58,7 +58,7 @@ namespace IDGenerator
         public void RemoveColumn(string columnName)
         {
             columnName = columnName.ToLower();
-            this.Columns.Remove(columnName.ToLower());
+            this.Columns.Remove(columnName);
         }
         public void UpDate(string sourceid, string sourcename, string factoryclass)
         {
